@@ -1,0 +1,11 @@
+namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing.PdfParser
+{
+    internal enum ParseResult
+    {
+        /// <summary>
+        /// RegularDocument is 0, which makes it the value of default(ParseResult).
+        /// </summary>
+        RegularDocument,
+        SplitDocument
+    }
+}
