@@ -20,28 +20,6 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
     /// </summary>
     public class PdfParser : IPdfParser
     {
-        private enum FragmentType
-        {
-            RegularFragment,
-            OpenTokenFragment,
-            CloseTokenFragment,
-            FullTokenFragment
-        }
-
-        private enum ParseResult
-        {
-            RegularDocument,
-            SplitDocument
-        }
-
-        private enum TextStatus
-        {
-            Default,
-            OpeningToken,
-            InsideToken,
-            ClosedToken
-        }
-
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly string _parameterCloseSequence;
@@ -140,7 +118,7 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
                                 FlushContentBacklog(contentBacklog, generator);
                                 contentBacklog.Add(copy);
                                 break;
-                            case TextStatus.InsideToken:
+                            case TextStatus.OpenedToken:
                                 contentBacklog.Add(copy);
                                 break;
                             case TextStatus.ClosedToken:
@@ -189,7 +167,7 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
         /// <param name="textStatus">current status of the text regarding tokens</param>
         private void SetTokenStringAndTextStatus(Text text, ref string tokenString, ref TextStatus textStatus)
         {
-            TextStatus[] textStatusInTokenText = { TextStatus.OpeningToken, TextStatus.InsideToken };
+            TextStatus[] textStatusInTokenText = { TextStatus.OpeningToken, TextStatus.OpenedToken };
             int? startOfToken = null;
             for (var i = 0; i < text.Count; i++)
             {
@@ -259,7 +237,7 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
             switch (fragmentType)
             {
                 case FragmentType.OpenTokenFragment:
-                    if (textStatus == TextStatus.InsideToken || textStatus == TextStatus.OpeningToken)
+                    if (textStatus == TextStatus.OpenedToken || textStatus == TextStatus.OpeningToken)
                         //reset to new token and not add to total, because previous opening token was empty
                         tokenString = fragment.Text;
                     else
@@ -268,7 +246,7 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
                     break;
 
                 case FragmentType.FullTokenFragment:
-                    if (textStatus == TextStatus.InsideToken || textStatus == TextStatus.OpeningToken)
+                    if (textStatus == TextStatus.OpenedToken || textStatus == TextStatus.OpeningToken)
                         //reset to new token
                         tokenString = fragment.Text;
                     else
@@ -277,7 +255,7 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
                     break;
 
                 case FragmentType.CloseTokenFragment:
-                    if (textStatus == TextStatus.InsideToken || textStatus == TextStatus.OpeningToken)
+                    if (textStatus == TextStatus.OpenedToken || textStatus == TextStatus.OpeningToken)
                     {
                         tokenString += fragment.Text;
                         textStatus = TextStatus.ClosedToken;
@@ -294,10 +272,10 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
                 case FragmentType.RegularFragment:
                 default:
                     if (textStatus == TextStatus.OpeningToken)
-                        textStatus = TextStatus.InsideToken;
+                        textStatus = TextStatus.OpenedToken;
                     // Text before an opening sequence is not collected. Only text inside a token
                     // is added.
-                    tokenString += textStatus == TextStatus.InsideToken ? fragment.Text : "";
+                    tokenString += textStatus == TextStatus.OpenedToken ? fragment.Text : "";
                     break;
             }
             return fragmentType;

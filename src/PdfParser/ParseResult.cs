@@ -1,4 +1,4 @@
-namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing.PdfParser
+namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
 {
     internal enum ParseResult
     {
