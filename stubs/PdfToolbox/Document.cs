@@ -2,7 +2,8 @@
 // serves. It has only the members that the parser calls and hands the PDF work on to PDFsharp.
 // Not done: text of fonts without a simple byte encoding (CID fonts) is read as raw codes; groups
 // (form XObjects) are never ungrouped; a form XObject that several pages share takes the content
-// generated last for it; document data is copied as a tree of objects that has no cycles.
+// generated last for it; a document without pages cannot be written (PDFsharp refuses one);
+// document data is copied as a tree of objects that has no cycles.
 using System;
 using System.Collections.Generic;
 using System.IO;
