@@ -80,18 +80,19 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
 
                 foreach (var element in extractor)
                 {
+                    GroupElement outGroupElement = null;
                     if (element is GroupElement groupElement)
                     {
-                        var outGroupElement = GroupElement.CopyWithoutContent(outDocument, groupElement);
-                        // Each nested call returns its own result, so a later group or token on
-                        // the same level can overwrite a split result found inside this group.
-                        result = ParsePageForUserTokens(groupElement.Group.Content, outGroupElement.Group.Content,
-                            outDocument, parsedFile);
+                        outGroupElement = GroupElement.CopyWithoutContent(outDocument, groupElement);
+                        // A split result found inside this group stays, whatever comes after it.
+                        if (ParsePageForUserTokens(groupElement.Group.Content, outGroupElement.Group.Content,
+                            outDocument, parsedFile) == ParseResult.SplitDocument)
+                            result = ParseResult.SplitDocument;
                     }
 
-                    // Group elements are copied here too, so groups come into the output through
-                    // this copy and not through the generator built for their group.
-                    var copy = ContentElement.Copy(outDocument, element);
+                    // A group comes into the output as the copy that the nested call filled with
+                    // its cleaned content; any other element as a copy of itself.
+                    var copy = outGroupElement ?? ContentElement.Copy(outDocument, element);
 
                     if (copy is TextElement textElement)
                     {
@@ -351,9 +352,8 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
                             _logger.Warn("The user token does not contain a value: '{0}'", tokenString);
                             continue;
                         }
-                        // Only the text between the first and second colon becomes the value.
-                        // Anything after a second colon is lost.
-                        var tokenParts = tokenString.Split(':');
+                        // The value is everything after the first colon, later colons included.
+                        var tokenParts = tokenString.Split(':', 2);
                         // The key drops the first open-sequence-length characters, and the value
                         // drops the last close-sequence-length characters. With "[" and "]",
                         // "[Title:Report]" gives the key "Title" and the value "Report".

@@ -35,6 +35,14 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing.Tests
         }
 
         [Fact]
+        public void ValueKeepsEverythingAfterTheFirstColon()
+        {
+            var pdf = TestPdf.Write(new[] { Text + "([Url:http://example.org]) Tj ET" });
+
+            Assert.Equal("http://example.org", Parser().ParseDocument(pdf).UserToken.KeyValueDict["Url"]);
+        }
+
+        [Fact]
         public void SplitTokenMovesTheLaterPagesIntoASplitFile()
         {
             var pdf = TestPdf.Write(new[] { Text + "(One) Tj ET", Text + "([split]) Tj ET", Text + "(Three) Tj ET" });
@@ -45,6 +53,19 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing.Tests
             Assert.Equal(new[] { "One", "" }, TestPdf.ReadPages(parsedFile.Filename));
             Assert.Equal(new[] { "Three" }, TestPdf.ReadPages(parsedFile.SplitDocument));
             Assert.Null(Parser().ParseDocument(TestPdf.Write(new[] { Text + "([SPLIT]) Tj ET" })).SplitDocument);
+        }
+
+        [Fact]
+        public void TokenInAGroupIsRemovedAndASplitBeforeTheGroupStays()
+        {
+            var pdf = TestPdf.Write(new[] { Text + "([SPLIT]) Tj ET /Fm1 Do", Text + "(Two) Tj ET" },
+                Text + "(Footer ) Tj ([Ref:42]) Tj ET");
+
+            var parsedFile = Parser().ParseDocument(pdf);
+
+            Assert.Equal("42", parsedFile.UserToken.KeyValueDict["Ref"]);
+            Assert.Equal(new[] { "Footer " }, TestPdf.ReadPages(parsedFile.Filename));
+            Assert.Equal(new[] { "Two" }, TestPdf.ReadPages(parsedFile.SplitDocument));
         }
 
         [Fact]
