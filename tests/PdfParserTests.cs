@@ -21,7 +21,7 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing.Tests
             {
                 Text + "(Intro ) Tj ([Title:Report]) Tj (body) Tj ([Auth) Tj (or:Ann]) Tj ET " +
                 Text + "([Dept) Tj ET " + Text + "(:Sales]) Tj ET",
-                Text + "([NoValue]) Tj ([Title:Other]) Tj (Page two) Tj ET"
+                Text + "([NoValue]) Tj ([Title:Other]) Tj (Page two) Tj ET " + Text + "( [unclosed) Tj ET"
             });
 
             var parsedFile = Parser().ParseDocument(pdf);
@@ -30,7 +30,7 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing.Tests
                 parsedFile.UserToken.KeyValueDict.Select(pair => (pair.Key, pair.Value)).OrderBy(pair => pair.Key));
             Assert.Equal(2, parsedFile.NumberOfPages);
             Assert.Null(parsedFile.SplitDocument);
-            Assert.Equal(new[] { "Intro body", "Page two" }, TestPdf.ReadPages(parsedFile.Filename));
+            Assert.Equal(new[] { "Intro body", "Page two [unclosed" }, TestPdf.ReadPages(parsedFile.Filename));
             Assert.Empty(Parser().ParseDocument(parsedFile.Filename).UserToken.KeyValueDict);
         }
 
