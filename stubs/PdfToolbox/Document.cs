@@ -30,6 +30,12 @@ namespace PdfTools.FourHeights.PdfToolbox.Pdf
 
         private readonly Stream _output;
 
+        /// <summary>
+        /// The copies made by Import, by the object of the other document, so that an object that
+        /// is referred to twice is copied once.
+        /// </summary>
+        private readonly Dictionary<PdfObject, PdfReference> _imported = new Dictionary<PdfObject, PdfReference>();
+
         private Document(PdfDocument pdf, Stream output)
         {
             _pdf = pdf;
@@ -103,9 +109,11 @@ namespace PdfTools.FourHeights.PdfToolbox.Pdf
             switch (item)
             {
                 case PdfReference reference:
+                    if (_imported.TryGetValue(reference.Value, out var imported))
+                        return imported;
                     var copy = (PdfObject)Import(reference.Value);
                     _pdf.Internals.AddObject(copy);
-                    return copy.Reference;
+                    return _imported[reference.Value] = copy.Reference;
                 case PdfDictionary dictionary:
                     var dictionaryCopy = new PdfDictionary(_pdf);
                     foreach (var key in dictionary.Elements.Keys.Where(key => key != "/Length"))
