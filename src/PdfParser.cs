@@ -127,8 +127,15 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
                                 result = ParseTokenList(tokenList, parsedFile, result);
                                 tokenString = "";
                                 textStatus = TextStatus.Default;
-                                // Held-back elements for a closed token are dropped, so their text
-                                // never reaches the output.
+                                // The held-back element that opened the token keeps its text before the
+                                // opening fragment, and this one its text after the closing fragment.
+                                // The held-back elements between them held only token text and are dropped.
+                                var openingText = ((TextElement)contentBacklog[0]).Text;
+                                while (!openingText[openingText.Count - 1].Text.Contains(_parameterOpenSequence))
+                                    openingText.RemoveAt(openingText.Count - 1);
+                                openingText.RemoveAt(openingText.Count - 1);
+                                generator.AppendContentElement(contentBacklog[0]);
+                                generator.AppendContentElement(copy);
                                 contentBacklog.Clear();
                                 break;
                         }
@@ -196,23 +203,25 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
 
                         case FragmentType.CloseTokenFragment:
                             // A closing fragment whose opening was in an earlier text element
-                            // cannot be removed here. Those elements stay in the backlog and are
-                            // dropped when the caller sees ClosedToken.
-                            if (startOfToken != null)
+                            // removes this element's fragments up to it and leaves the status
+                            // ClosedToken, so that the caller trims the held-back elements.
+                            if (startOfToken != null || textStatus == TextStatus.ClosedToken)
                             {
-                                //Token spans multiple fragments and is handled here only if the start of the token was found before
+                                //Token spans multiple fragments
                                 var fragmentsToRemove = 0;
+                                // A token that opened in an earlier text element starts at the first fragment.
                                 // Removes everything from the opening fragment through the closing
                                 // one. For example, with the opening at 2 and the closing at 4,
                                 // fragments 4, 3 and 2 are removed and i goes from 4 to 1.
-                                for (var removeIdx = i; removeIdx >= startOfToken; removeIdx--)
+                                for (var removeIdx = i; removeIdx >= (startOfToken ?? 0); removeIdx--)
                                 {
                                     text.RemoveAt(removeIdx);
                                     fragmentsToRemove++;
                                 }
                                 //to not jump a regular element
                                 i -= fragmentsToRemove;
-                                textStatus = TextStatus.Default;
+                                if (startOfToken != null)
+                                    textStatus = TextStatus.Default;
                                 startOfToken = null;
                             }
 
@@ -306,10 +315,11 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
         {
             // This splits on each character of the close sequence, not on the whole sequence. Each
             // piece then gets the full close sequence added back.
+            // Text before a piece's last open sequence is not part of its token.
             var tokenList =
                 from s in tokenString.Split(_parameterCloseSequence.ToCharArray(), StringSplitOptions.RemoveEmptyEntries)
                 where !string.IsNullOrWhiteSpace(s)
-                select s.Trim();
+                select s.Substring(Math.Max(0, s.LastIndexOf(_parameterOpenSequence, StringComparison.Ordinal))).Trim();
 
             foreach (var token in tokenList)
             {

@@ -20,17 +20,17 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing.Tests
             var pdf = TestPdf.Write(new[]
             {
                 Text + "(Intro ) Tj ([Title:Report]) Tj (body) Tj ([Auth) Tj (or:Ann]) Tj ET " +
-                Text + "([Dept) Tj ET " + Text + "(:Sales]) Tj ET",
-                Text + "([NoValue]) Tj ([Title:Other]) Tj (Page two) Tj ET " + Text + "( [unclosed) Tj ET"
+                Text + "( and) Tj ([Dept) Tj ET " + Text + "(:Sales]) Tj (.) Tj ET",
+                Text + "([NoValue]) Tj ([Title:Other]) Tj (Page two) Tj (See [Ref:7] here) Tj ET " + Text + "( [unclosed) Tj ET"
             });
 
             var parsedFile = Parser().ParseDocument(pdf);
 
-            Assert.Equal(new[] { ("Author", "Ann"), ("Dept", "Sales"), ("Title", "Report") },
+            Assert.Equal(new[] { ("Author", "Ann"), ("Dept", "Sales"), ("Ref", "7"), ("Title", "Report") },
                 parsedFile.UserToken.KeyValueDict.Select(pair => (pair.Key, pair.Value)).OrderBy(pair => pair.Key));
             Assert.Equal(2, parsedFile.NumberOfPages);
             Assert.Null(parsedFile.SplitDocument);
-            Assert.Equal(new[] { "Intro body", "Page two [unclosed" }, TestPdf.ReadPages(parsedFile.Filename));
+            Assert.Equal(new[] { "Intro body and.", "Page two [unclosed" }, TestPdf.ReadPages(parsedFile.Filename));
             Assert.Empty(Parser().ParseDocument(parsedFile.Filename).UserToken.KeyValueDict);
         }
 
