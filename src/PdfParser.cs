@@ -51,9 +51,9 @@ namespace taldario.PDFCreator.Conversion.Processing.PdfToolsProcessing
                     outDocument.Pages.Add(outPage);
                     parsedFile.NumberOfPages++;
 
-                    // A split token on a single-page document is ignored. Otherwise the current
-                    // page stays in this file and only the pages after it go to the split file.
-                    if (parseResult == ParseResult.SplitDocument && inDocument.Pages.Count != 1)
+                    // A split token on the last page is ignored, as no pages follow it. Otherwise the
+                    // current page stays in this file and only the pages after it go to the split file.
+                    if (parseResult == ParseResult.SplitDocument && pageIdx + 1 < inDocument.Pages.Count)
                     {
                         //Create new document from pages but not from current page (pdfFile, inDocument) 
                         parsedFile.SplitDocument = CreateNewDocumentFromPageIndex(inDocument, pdfFile, pageIdx).Filename;
